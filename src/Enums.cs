@@ -145,4 +145,31 @@ namespace Sybase.PowerBuilder.Db
         Keep,
         Close
     }
+    /// <summary>
+    /// Parameter direction codes that the caller passes: 0 input, 1 output, 2 return value.
+    /// </summary>
+    internal enum PBVALUE
+    {
+        INPUT,
+        OUTPUT,
+        RETURN
+    }
+    /// <summary>
+    /// TOTAL is the number of slots in each (direction, type, value) triplet of RpcExecute's
+    /// paramsInfo.
+    /// </summary>
+    internal enum DbVal
+    {
+        TOTAL = 3
+    }
+    /// <summary>
+    /// Parameter kinds in column 4 (COLUMN_TYPE) of sp_sproc_columns, ODBC's codes: 2 input/output,
+    /// 4 output, 5 return value.
+    /// </summary>
+    internal enum SPParmType
+    {
+        INOUT = 2,
+        OUTIN = 4,
+        RETURN = 5
+    }
 }

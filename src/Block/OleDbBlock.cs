@@ -155,7 +155,7 @@ namespace Sybase.PowerBuilder.Db.Block {
 			// initialize data
 			datas = null;
 			// Errors from an earlier call are cleared only when the last result was not Success.
-			if (this.mb_return != DbReturn.Success) {
+			if (this.mb_return != DbReturn.Succeeded) {
 				this.ClearErrors();
 			}
 			this.mb_schema = type;
@@ -226,7 +226,7 @@ namespace Sybase.PowerBuilder.Db.Block {
 			iNumber = 0;
 			datas = null;
 			// check return value, if necessary clear values
-			if (this.mb_return != DbReturn.Success) {
+			if (this.mb_return != DbReturn.Succeeded) {
 				this.ClearErrors();
 			}
 			try {
@@ -477,7 +477,7 @@ namespace Sybase.PowerBuilder.Db.Block {
 			values = null;
 			iNumber = 0;
 			// check return value, if necessary clear values
-			if (this.mb_return != DbReturn.Success) {
+			if (this.mb_return != DbReturn.Succeeded) {
 				this.ClearErrors();
 			}
 			// execute commandtext
@@ -529,7 +529,7 @@ namespace Sybase.PowerBuilder.Db.Block {
 						}
 						// convert blob type to RDBMS specific 
 						dbType = PBADOTypeToOleDbType(pbType);
-						parm = this.mb_iCommand.Parameters.Add(parmName, dbType);
+						parm = ((System.Data.OleDb.OleDbCommand)this.mb_iCommand).Parameters.Add(parmName, dbType);
 						//
 						// Because the C++ driver set return value size as well, the OleDbCommandBuilder
 						// doesn't seem can filter out USE-LESS output parameters, which the drivers have
@@ -603,7 +603,7 @@ namespace Sybase.PowerBuilder.Db.Block {
 			System.Data.OleDb.OleDbCommand cmdTemp = null;
 			System.Data.OleDb.OleDbDataReader drTemp = null;
 
-			if (this.mb_return != DbReturn.Success) {
+			if (this.mb_return != DbReturn.Succeeded) {
 				this.ClearErrors();
 			}
 			try {
@@ -643,7 +643,7 @@ namespace Sybase.PowerBuilder.Db.Block {
 			iAffected = 0;
 			System.Data.OleDb.OleDbCommand cmdTemp = null;
 			System.Data.OleDb.OleDbConnection cnTemp = null;
-			if (this.mb_return != DbReturn.Success) {
+			if (this.mb_return != DbReturn.Succeeded) {
 				this.ClearErrors();
 			}
 			try {
@@ -706,7 +706,7 @@ namespace Sybase.PowerBuilder.Db.Block {
 			// initialize
 			iNumber = 0;
 			datas = null;
-			if (this.mb_return != DbReturn.Success) {
+			if (this.mb_return != DbReturn.Succeeded) {
 				this.ClearErrors();
 			}
 			// execute commandtext
@@ -742,7 +742,7 @@ namespace Sybase.PowerBuilder.Db.Block {
 							}
 						}
 						dbType = PBADOTypeToOleDbType(pbType);
-						parm = this.mb_iCommand.Parameters.Add(parmName, dbType);
+						parm = ((System.Data.OleDb.OleDbCommand)this.mb_iCommand).Parameters.Add(parmName, dbType);
 					}
 					else {
 						parm = (System.Data.OleDb.OleDbParameter)this.mb_iCommand.Parameters[index];
@@ -755,11 +755,11 @@ namespace Sybase.PowerBuilder.Db.Block {
 					index++;
 				}
 				// execute the sql
-				if (type == CmdType.Execute) {
+				if (type == CmdType.NoQuery) {
 					iNumber = this.mb_iCommand.ExecuteNonQuery();
 				}
 				else {
-					// CmdType.Retrieve
+					// a query: the rows are read through FetchResultSet
 					this.mb_iReader = this.mb_iCommand.ExecuteReader();
 					iNumber = this.ProcessReader(true, 1, out datas);
 				}
@@ -778,7 +778,7 @@ namespace Sybase.PowerBuilder.Db.Block {
 			}
 			string szSql = "select db_property('casesensitive')";
 
-			if (mb_return != DbReturn.Success) {
+			if (mb_return != DbReturn.Succeeded) {
 				ClearErrors();
 			}
 			System.Data.OleDb.OleDbCommand cmdDbOption;

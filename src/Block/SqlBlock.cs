@@ -119,7 +119,7 @@ namespace Sybase.PowerBuilder.Db.Block
 			dbms = Dbms.MsSql;
 			// A shared object is either a connection or a transaction. For a transaction, the
 			// connection is taken from it and later commands join that transaction.
-			object iObj = DbBlock.Sharing.GetSharingObject(cnnId);
+			object iObj = Sharing.GetSharingObject(cnnId);
 
 			mb_iCnn = iObj as IDbConnection;
 			if (mb_iCnn != null)
@@ -249,7 +249,7 @@ namespace Sybase.PowerBuilder.Db.Block
 			ArrayList sqlParms = null;
 			object objType = null;
 
-			if (mb_return != DbReturn.Success)
+			if (mb_return != DbReturn.Succeeded)
 				ClearErrors();
 			try
 			{
@@ -419,7 +419,7 @@ namespace Sybase.PowerBuilder.Db.Block
 		{
 			values = null;
 			iNumber = 0;
-			if (mb_return != DbReturn.Success)
+			if (mb_return != DbReturn.Succeeded)
 				ClearErrors();
 			try
 			{
@@ -612,7 +612,7 @@ namespace Sybase.PowerBuilder.Db.Block
 			SqlConnection iCnn = null;
 			SqlCommand iCmd = null;
 			SqlDataReader iRdr = null;
-			if (mb_return != DbReturn.Success)
+			if (mb_return != DbReturn.Succeeded)
 				ClearErrors();
 			try
 			{
@@ -662,7 +662,7 @@ namespace Sybase.PowerBuilder.Db.Block
 			SqlCommand iCmd=null;
 			iAffected = 0;
 
-			if (mb_return != DbReturn.Success)
+			if (mb_return != DbReturn.Succeeded)
 				ClearErrors();
 			try
 			{
@@ -740,7 +740,7 @@ namespace Sybase.PowerBuilder.Db.Block
 			iNumber = 0;
 			datas = null;
 
-			if (mb_return != DbReturn.Success)
+			if (mb_return != DbReturn.Succeeded)
 				ClearErrors();
 
 			SqlParameter param;
@@ -793,9 +793,9 @@ namespace Sybase.PowerBuilder.Db.Block
 					pos ++;
 				}
 
-				if (type == CmdType.IUD)
+				if (type == CmdType.NoQuery)
 					iNumber = mb_iCommand.ExecuteNonQuery();
-				else // CmdType.ROWS
+				else // a query: the rows are read through FetchResultSet
 				{
 					mb_iReader = mb_iCommand.ExecuteReader();
 					iNumber = ProcessReader(true, 1, out datas);

@@ -414,7 +414,7 @@ namespace Sybase.PowerBuilder.Db.Data
 		/// </summary>
 		/// <param name="strCommand">The SQL syntax.</param>
 		/// <param name="type">
-		/// CmdType.NonQuery Executes an SQL statement that does not 
+		/// CmdType.NoQuery Executes an SQL statement that does not 
 		/// return any rows such as an INSERT, UPDATE, or DELETE statement.
 		/// CmdType.Query Executes the query, and returns multiple resultsets. 
 		/// Get the first resultset.
@@ -449,7 +449,7 @@ namespace Sybase.PowerBuilder.Db.Data
 			{
 				CreateCommand(strCommand);
 
-				if (type == CmdType.NonQuery) 
+				if (type == CmdType.NoQuery) 
 				{
 					iNumber = mb_iCommand.ExecuteNonQuery();
 				} 
