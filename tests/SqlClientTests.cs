@@ -212,5 +212,156 @@ namespace DbRoutineTests
             Assert.Contains("Division by 0", warning);
             db.Disconnect();
         }
+            static IDbRoutine WithCatalogObjects()
+        {
+            var db = Db.Open(Driver);
+            Db.Exec(db, "drop table if exists sc_child");
+            Db.Exec(db, "create or replace table sc_key (a int, b int, c varchar(10), primary key (a, b)) engine=InnoDB");
+            Db.Exec(db, "create or replace table sc_uniq (x int, y int, z int, unique key uq_yz (y, z), key ix_x (x))");
+            Db.Exec(db, "create table sc_child (id int primary key, a int, b int, " +
+                "constraint fk_sc foreign key (a, b) references sc_key (a, b) on delete cascade) engine=InnoDB");
+            Db.Exec(db, "insert into sc_key values (1, 1, 'one'), (2, 1, 'two'), (3, 1, 'three')");
+            Db.Exec(db, "create or replace procedure sc_proc(in p_in int, out p_out varchar(40)) " +
+                "begin select a, c from sc_key where a >= p_in order by a; set p_out = concat('from ', p_in); end");
+            Db.Exec(db, "create or replace procedure sc_rpc(in p_a int, inout p_b int, out p_sum int) " +
+                "begin set p_sum = p_a + p_b; set p_b = p_b * 2; end");
+            return db;
+        }
+
+        [Fact]
+        public void ExecuteWithParmsBindsValues()
+        {
+            var db = Db.Open(Driver);
+            Db.Exec(db, "create or replace table sc_parm (id int, name varchar(20), amount decimal(8,2), d datetime)");
+            object[] parms = { (int)PBADOTYPE.INT, 5, (int)PBADOTYPE.VARCHAR, "five", (int)PBADOTYPE.DECIMAL, "5.25",
+                (int)PBADOTYPE.DBTIMESTAMP, "2020-01-02 03:04:05" };
+            var rc = db.ExecuteWithParms("insert into sc_parm values (@Parm1, @Parm2, @Parm3, @Parm4)", parms, CmdType.NoQuery, out int n, out _);
+            Assert.True(rc == DbReturn.Succeeded, Db.Error(db));
+            Assert.Equal(1, n);
+
+            rc = db.ExecuteWithParms("select name, amount, d from sc_parm where id = @Parm1", new object[] { (int)PBADOTYPE.INT, 5 },
+                CmdType.Query, out int fields, out _);
+            Assert.True(rc == DbReturn.Succeeded, Db.Error(db));
+            Assert.Equal(3, fields);
+            db.FetchResultSet(new[] { (int)PBADOTYPE.VARCHAR, (int)PBADOTYPE.DECIMAL, (int)PBADOTYPE.DBTIMESTAMP }, RstStatus.Close, out object[] row);
+            Assert.Equal(new object[] { "five", "5.25", "2020-1-2 3:4:5.000000" }, row);
+            db.Disconnect();
+        }
+
+        [Fact]
+        public void ExecuteProcedureGivesRowsThenOutputs()
+        {
+            var db = WithCatalogObjects();
+            var rc = db.ExecuteProcedure("sc_proc", new object[] { "@p_in", 0, 2, "@p_out", 1, null }, 1,
+                out object[] parmInfo, out int fields, out _);
+            Assert.True(rc == DbReturn.Succeeded, Db.Error(db));
+            Assert.Equal(2, fields);
+            Assert.Equal((int)PBADOTYPE.VARCHAR, parmInfo[0]);
+            int[] types = { (int)PBADOTYPE.INT, (int)PBADOTYPE.VARCHAR };
+            db.FetchResultSet(types, RstStatus.Close, out object[] row);
+            Assert.Equal(new object[] { 2, "two" }, row);
+            db.FetchResultSet(types, RstStatus.Close, out row);
+            db.FetchResultSet(types, RstStatus.Close, out row);
+            Assert.Null(row);
+            Assert.Equal(DbReturn.Succeeded, db.FetchSPParmValue(new[] { (int)PBADOTYPE.VARCHAR }, out object[] values));
+            Assert.Equal(new object[] { "from 2" }, values);
+            db.Disconnect();
+        }
+
+        [Fact]
+        public void ExecuteProcedureRejectsUnknownAndInputOnlyNames()
+        {
+            var db = WithCatalogObjects();
+            Assert.Equal(DbReturn.Failed, db.ExecuteProcedure("sc_proc", new object[] { "@nope", 0, 1 }, 1, out _, out _, out _));
+            db.GetErrMessage(out _, out string msg, out _);
+            Assert.Contains("@nope is not a parameter of procedure sc_proc;1", msg);
+            Assert.Equal(DbReturn.Failed, db.ExecuteProcedure("sc_proc", new object[] { "@p_in", 1, 1 }, 1, out _, out _, out _));
+            db.GetErrMessage(out _, out msg, out _);
+            Assert.Contains("@p_in is declared by PB as OUTPUT but it is not defined as OUTPUT", msg);
+            db.Disconnect();
+        }
+
+        [Fact]
+        public void RpcExecuteReturnsOutputValues()
+        {
+            var db = WithCatalogObjects();
+            object[] parms = { 0, (int)PBADOTYPE.INT, 2, 1, (int)PBADOTYPE.INT, 3, 1, (int)PBADOTYPE.INT, null };
+            var rc = db.RpcExecute("sc_rpc", parms, out object[] values, out _);
+            Assert.True(rc == DbReturn.Succeeded, Db.Error(db));
+            Assert.Equal(new object[] { 6, 5 }, values);
+            db.Disconnect();
+        }
+
+        [Fact]
+        public void SchemaDataOfEachKind()
+        {
+            var db = WithCatalogObjects();
+            object[] Rows(DbSchema kind, params object[] restrictions)
+            {
+                var rc = db.GetSchemaData(kind, restrictions, RstStatus.Keep, out int count, out object[] datas);
+                Assert.True(rc == DbReturn.Succeeded, kind + ": " + Db.Error(db));
+                Assert.Equal(count, datas.Length);
+                return datas;
+            }
+            object[] row = (object[])Rows(DbSchema.Tables, null, "dbo", "sc_key", null)[0];
+            Assert.Equal(new object[] { "dbo", "dbo", "sc_key", "TABLE" }, row);
+            var cols = Rows(DbSchema.Columns, null, "dbo", "sc_key", null);
+            Assert.Equal(3, cols.Length);
+            Assert.Equal(17, ((object[])cols[2]).Length);
+            Assert.Equal("varchar", ((object[])cols[2])[5]);
+            var keys = Rows(DbSchema.PrimaryKeys, null, "dbo", "sc_key");
+            Assert.Equal("b", ((object[])keys[1])[3]);
+            var indexes = Rows(DbSchema.Indexes, null, "dbo", null, null, "sc_key");
+            Assert.Equal(true, ((object[])indexes[0])[10]);
+            var fkeys = Rows(DbSchema.ForeignKeys, null, "dbo", "sc_key", null, null, null);
+            Assert.Equal(new object[] { "sc_child", "a", 1L }, new[] { ((object[])fkeys[0])[6], ((object[])fkeys[0])[7], ((object[])fkeys[0])[8] });
+            Assert.Equal("sc_proc;1", ((object[])Rows(DbSchema.Procedures, null, "dbo", "sc_proc")[0])[2]);
+            var parms = Rows(DbSchema.ProcParms, null, "dbo", "sc_proc;1");
+            Assert.Equal("@p_out", ((object[])parms[1])[3]);
+            Assert.Equal(4, System.Convert.ToInt32(((object[])parms[1])[4]));
+
+            Assert.Equal(DbReturn.Succeeded, db.GetSchemaData(DbSchema.Columns, new object[] { null, "dbo", "sc_key", null },
+                RstStatus.Close, out int count, out object[] none));
+            Assert.Equal(1, count);
+            Assert.Null(none);
+            db.Disconnect();
+        }
+
+        [Fact]
+        public void UniqueKeyFromPrimaryKeyOrFirstUniqueIndex()
+        {
+            var db = WithCatalogObjects();
+            Assert.Equal(DbReturn.Succeeded, db.GetUniqueKey("dbo", "sc_key", out string keys));
+            Assert.Equal("a,b", keys);
+            Assert.Equal(DbReturn.Succeeded, db.GetUniqueKey("dbo", "sc_uniq", out keys));
+            Assert.Equal("y,z", keys);
+            db.Disconnect();
+        }
+
+        [Fact]
+        public void BlobsOverOneBufferRoundTrip()
+        {
+            var db = WithFetchTable();
+            Db.Exec(db, "create or replace table sc_blob (id int, bin longblob, txt longtext)");
+            Db.Exec(db, "insert into sc_blob values (1, null, null)");
+            var bin = new byte[1500000];
+            new System.Random(1).NextBytes(bin);
+            byte[] text = System.Text.Encoding.Unicode.GetBytes(new string('x', 1100000) + "end");
+
+            // A reader left open on the connection sends WriteBlob to a second connection.
+            db.Execute("select * from sc_fetch", CmdType.Query, 1, out _, out _);
+            var rc = db.WriteBlob("select bin from sc_blob", "update sc_blob set bin = @Parm where id = 1", bin, out int n);
+            Assert.True(rc == DbReturn.Succeeded, Db.Error(db));
+            Assert.Equal(1, n);
+            db.CloseReader();
+            rc = db.WriteBlob("select txt from sc_blob", "update sc_blob set txt = @Parm where id = 1", text, out n);
+            Assert.True(rc == DbReturn.Succeeded, Db.Error(db));
+
+            Assert.Equal(DbReturn.Succeeded, db.ReadBlob("select bin from sc_blob where id = 1", out object back));
+            Assert.Equal(bin, (byte[])back);
+            Assert.Equal(DbReturn.Succeeded, db.ReadBlob("select txt from sc_blob where id = 1", out back));
+            Assert.Equal(text, (byte[])back);
+            db.Disconnect();
+        }
     }
 }

@@ -670,7 +670,7 @@ namespace Sybase.PowerBuilder.Db.Block
 				// not part of mb_iTrans.
 				if (mb_iReader != null && mb_iReader.IsClosed == false)
 				{	// Using new connection if there is another command is using same connection.
-					iCnn = new SqlConnection(mb_iCnn.ConnectionString);
+					iCnn = new SqlConnection(m_connStr);
 					iCnn.Open();
 					iCmd = iCnn.CreateCommand();
 				}
