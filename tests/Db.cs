@@ -41,5 +41,46 @@ namespace DbRoutineTests
             var rc = db.Execute(sql, CmdType.NoQuery, 1, out _, out _);
             Assert.True(rc != DbReturn.Failed, sql + " -> " + Error(db));
         }
+
+        /// <summary>
+        /// WriteBlob, then ReadBlob, of a binary and a text value over one buffer (1,024,000), the
+        /// first while a reader is open on the connection (WriteBlob then takes a second connection).
+        /// </summary>
+        public static void BlobRoundTrip(IDbRoutine db, string table, string placeholder, string openQuery)
+        {
+            Exec(db, $"create or replace table {table} (id int, bin longblob, txt longtext)");
+            Exec(db, $"insert into {table} values (1, null, null)");
+            var bin = new byte[1500000];
+            new Random(1).NextBytes(bin);
+            byte[] text = System.Text.Encoding.Unicode.GetBytes(new string('x', 1100000) + "end");
+
+            db.Execute(openQuery, CmdType.Query, 1, out _, out _);
+            var rc = db.WriteBlob($"select bin from {table}", $"update {table} set bin = {placeholder} where id = 1", bin, out int n);
+            Assert.True(rc == DbReturn.Succeeded, Error(db));
+            Assert.Equal(1, n);
+            db.CloseReader();
+            rc = db.WriteBlob($"select txt from {table}", $"update {table} set txt = {placeholder} where id = 1", text, out _);
+            Assert.True(rc == DbReturn.Succeeded, Error(db));
+
+            Assert.Equal(DbReturn.Succeeded, db.ReadBlob($"select bin from {table} where id = 1", out object back));
+            Assert.Equal(bin, (byte[])back);
+            Assert.Equal(DbReturn.Succeeded, db.ReadBlob($"select txt from {table} where id = 1", out back));
+            Assert.Equal(text, (byte[])back);
+            db.Disconnect();
+        }
+
+        /// <summary>A failing statement gives MariaDB's code and message; `select 1/0` its warning.</summary>
+        public static void ErrorThenWarning(IDbRoutine db, string errorText)
+        {
+            Assert.Equal(DbReturn.Failed, db.Execute("select * from no_such_table", CmdType.Query, 1, out _, out _));
+            db.GetErrMessage(out int code, out string msg, out _);
+            Assert.Equal(1146, code);
+            Assert.Contains(errorText, msg);
+            Assert.Equal(DbReturn.Warning, db.Execute("select 1/0", CmdType.NoQuery, 1, out _, out _));
+            db.GetErrMessage(out code, out _, out string warning);
+            Assert.Equal(1365, code);
+            Assert.Contains("Division by 0", warning);
+            db.Disconnect();
+        }
     }
 }

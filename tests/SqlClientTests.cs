@@ -198,21 +198,9 @@ namespace DbRoutineTests
         }
 
         [Fact]
-        public void ErrorAndWarningMessages()
-        {
-            var db = Db.Open(Driver);
-            Assert.Equal(DbReturn.Failed, db.Execute("select * from no_such_table", CmdType.Query, 1, out _, out _));
-            db.GetErrMessage(out int code, out string msg, out _);
-            Assert.Equal(1146, code);
-            Assert.Contains("no_such_table' doesn't exist", msg);
+        public void ErrorAndWarningMessages() => Db.ErrorThenWarning(Db.Open(Driver), "no_such_table' doesn't exist");
 
-            Assert.Equal(DbReturn.Warning, db.Execute("select 1/0", CmdType.NoQuery, 1, out _, out _));
-            db.GetErrMessage(out code, out _, out string warning);
-            Assert.Equal(1365, code);
-            Assert.Contains("Division by 0", warning);
-            db.Disconnect();
-        }
-            static IDbRoutine WithCatalogObjects()
+        static IDbRoutine WithCatalogObjects()
         {
             var db = Db.Open(Driver);
             Db.Exec(db, "drop table if exists sc_child");
@@ -339,29 +327,6 @@ namespace DbRoutineTests
         }
 
         [Fact]
-        public void BlobsOverOneBufferRoundTrip()
-        {
-            var db = WithFetchTable();
-            Db.Exec(db, "create or replace table sc_blob (id int, bin longblob, txt longtext)");
-            Db.Exec(db, "insert into sc_blob values (1, null, null)");
-            var bin = new byte[1500000];
-            new System.Random(1).NextBytes(bin);
-            byte[] text = System.Text.Encoding.Unicode.GetBytes(new string('x', 1100000) + "end");
-
-            // A reader left open on the connection sends WriteBlob to a second connection.
-            db.Execute("select * from sc_fetch", CmdType.Query, 1, out _, out _);
-            var rc = db.WriteBlob("select bin from sc_blob", "update sc_blob set bin = @Parm where id = 1", bin, out int n);
-            Assert.True(rc == DbReturn.Succeeded, Db.Error(db));
-            Assert.Equal(1, n);
-            db.CloseReader();
-            rc = db.WriteBlob("select txt from sc_blob", "update sc_blob set txt = @Parm where id = 1", text, out n);
-            Assert.True(rc == DbReturn.Succeeded, Db.Error(db));
-
-            Assert.Equal(DbReturn.Succeeded, db.ReadBlob("select bin from sc_blob where id = 1", out object back));
-            Assert.Equal(bin, (byte[])back);
-            Assert.Equal(DbReturn.Succeeded, db.ReadBlob("select txt from sc_blob where id = 1", out back));
-            Assert.Equal(text, (byte[])back);
-            db.Disconnect();
-        }
+        public void BlobsOverOneBufferRoundTrip() => Db.BlobRoundTrip(WithFetchTable(), "sc_blob", "@Parm", "select * from sc_fetch");
     }
 }

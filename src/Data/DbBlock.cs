@@ -975,7 +975,7 @@ namespace Sybase.PowerBuilder.Db.Data
 			restriction[1] = owner;
 			restriction[2] = name;
 			GetSchemaData(DbSchema.PrimaryKeys, restriction, RstStatus.Keep, out rows, out obj);
-			if (obj != null) 
+			if (obj != null && rows > 0)
 			{
 				bool bFirst = true;
 				for (int i=0; i<rows; i++)
