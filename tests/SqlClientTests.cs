@@ -195,6 +195,16 @@ namespace DbRoutineTests
             Assert.Equal("0", count);
             db.Disconnect();
             Assert.Equal(System.Data.ConnectionState.Open, cnn.State);
+
+            using var cnn2 = new SqlConnection(Db.SqlClient());
+            cnn2.Open();
+            db = new DbRoutine();
+            Assert.Equal(DbReturn.Succeeded, db.GetConnect(Driver, Sharing.SetSharingObject(cnn2.BeginTransaction()), 30, out _));
+            Db.Exec(db, "insert into sc_share values (2)");
+            Assert.Equal(DbReturn.Succeeded, db.DoTransaction(PbTrans.Commit));
+            db.GetSingleData("select count(*) from sc_share", out count);
+            Assert.Equal("1", count);
+            db.Disconnect();
         }
 
         [Fact]
@@ -233,6 +243,27 @@ namespace DbRoutineTests
             Assert.Equal(3, fields);
             db.FetchResultSet(new[] { (int)PBADOTYPE.VARCHAR, (int)PBADOTYPE.DECIMAL, (int)PBADOTYPE.DBTIMESTAMP }, RstStatus.Close, out object[] row);
             Assert.Equal(new object[] { "five", "5.25", "2020-1-2 3:4:5.000000" }, row);
+            db.Disconnect();
+        }
+
+        [Fact]
+        public void ExecuteWithParmsConvertsEachType()
+        {
+            var db = Db.Open(Driver);
+            Db.Exec(db, "create or replace table sc_types (b bit, f double, r float, s smallint, t tinyint unsigned, g bigint, " +
+                "c char(3), l longtext, d datetime)");
+            object[] parms =
+            {
+                (int)PBADOTYPE.BOOL, 1, (int)PBADOTYPE.DOUBLE, 2.5, (int)PBADOTYPE.REAL, 1.25f, (int)PBADOTYPE.SMALLINT, -7,
+                (int)PBADOTYPE.UNSIGNEDTINYINT, 200, (int)PBADOTYPE.BIGINT, "9000000000", (int)PBADOTYPE.CHAR, "abc",
+                (int)PBADOTYPE.LONGVARCHAR, "long text", (int)PBADOTYPE.DBDATE, "2021-06-07"
+            };
+            var rc = db.ExecuteWithParms("insert into sc_types values (@Parm1, @Parm2, @Parm3, @Parm4, @Parm5, @Parm6, @Parm7, @Parm8, @Parm9)",
+                parms, CmdType.NoQuery, out int n, out _);
+            Assert.True(rc == DbReturn.Succeeded, Db.Error(db));
+            db.GetResultDatas("select * from sc_types", out object[] rows, out _);
+            Assert.Equal(new object[] { true, 2.5, 1.25f, (short)-7, (byte)200, 9000000000L, "abc", "long text", new System.DateTime(2021, 6, 7) },
+                (object[])rows[0]);
             db.Disconnect();
         }
 

@@ -435,7 +435,8 @@ sealed class Session
     {
         Type t = c.DataType;
         int size = c.ColumnSize ?? int.MaxValue;
-        if (t == typeof(bool)) return new TypeInfo { Type = Tds.BitN, MaxLen = 1 };
+        if (t == typeof(bool) || (c is MySqlDbColumn m && m.ProviderType == MySqlDbType.Bit && size == 1))
+            return new TypeInfo { Type = Tds.BitN, MaxLen = 1 };
         if (t == typeof(byte)) return new TypeInfo { Type = Tds.IntN, MaxLen = 1 };
         if (t == typeof(sbyte) || t == typeof(short)) return new TypeInfo { Type = Tds.IntN, MaxLen = 2 };
         if (t == typeof(ushort) || t == typeof(int)) return new TypeInfo { Type = Tds.IntN, MaxLen = 4 };
