@@ -327,10 +327,8 @@ sealed class Session
         bool ok = Execute(text, bound.Select(p => p.Bound).ToList(), w, TokenWriter.TokDoneInProc, kind);
         if (ok)
         {
-            for (int i = 0; i < bound.Count; i++)
+            foreach (var p in bound.Where(p => p.Output))
             {
-                var p = bound[i];
-                if (!p.Output) continue;
                 w.B(0xAC); w.U16(args.IndexOf(p)); w.BVarChar(p.Name); w.B(0x01); w.I32(0); w.U16(0x0001);
                 w.TypeInfo(p.Type);
                 w.Value(p.Type, p.Bound.Value);

@@ -17,7 +17,6 @@ sealed class TypeInfo
         Type == Tds.BigChar || Type == Tds.BigVarBinary || Type == Tds.BigBinary);
 
     public bool IsUnicode => Type == Tds.NVarChar || Type == Tds.NChar || Type == Tds.NText;
-    public bool IsText => IsUnicode || Type == Tds.BigVarChar || Type == Tds.BigChar || Type == Tds.Text;
 }
 
 static class Tds
