@@ -69,6 +69,39 @@ namespace DbRoutineTests
             db.Disconnect();
         }
 
+        /// <summary>
+        /// GetConnect to a connection that the loading program opened, SetTransaction to its
+        /// transaction (rolled back by the owner); then GetConnect to a transaction, committed here.
+        /// </summary>
+        public static void SharedConnectionThenTransaction(DbDrivers driver, Func<System.Data.IDbConnection> create, string table)
+        {
+            using var cnn = create();
+            cnn.Open();
+            IDbRoutine db = new DbRoutine();
+            Assert.Equal(DbReturn.Succeeded, db.GetConnect(driver, Sharing.SetSharingObject(cnn), 30, out Dbms dbms));
+            Assert.Equal(Dbms.MsSql, dbms);
+            Exec(db, $"create or replace table {table} (id int) engine=InnoDB");
+            var tran = cnn.BeginTransaction();
+            Assert.Equal(DbReturn.Succeeded, db.SetTransaction(Sharing.SetSharingObject(tran)));
+            Exec(db, $"insert into {table} values (1)");
+            tran.Rollback();
+            db.SetTransaction(0);
+            db.GetSingleData($"select count(*) from {table}", out object count);
+            Assert.Equal("0", count);
+            db.Disconnect();
+            Assert.Equal(System.Data.ConnectionState.Open, cnn.State);
+
+            using var cnn2 = create();
+            cnn2.Open();
+            db = new DbRoutine();
+            Assert.Equal(DbReturn.Succeeded, db.GetConnect(driver, Sharing.SetSharingObject(cnn2.BeginTransaction()), 30, out _));
+            Exec(db, $"insert into {table} values (2)");
+            Assert.Equal(DbReturn.Succeeded, db.DoTransaction(PbTrans.Commit));
+            db.GetSingleData($"select count(*) from {table}", out count);
+            Assert.Equal("1", count);
+            db.Disconnect();
+        }
+
         /// <summary>A failing statement gives MariaDB's code and message; `select 1/0` its warning.</summary>
         public static void ErrorThenWarning(IDbRoutine db, string errorText)
         {

@@ -190,34 +190,8 @@ namespace DbRoutineTests
         }
 
         [Fact]
-        public void SharedConnectionAndTransaction()
-        {
-            using var cnn = new OleDbConnection(Db.OleDb());
-            cnn.Open();
-            IDbRoutine db = new DbRoutine();
-            Assert.Equal(DbReturn.Succeeded, db.GetConnect(Driver, Sharing.SetSharingObject(cnn), 30, out Dbms dbms));
-            Assert.Equal(Dbms.MsSql, dbms);
-            Db.Exec(db, "create or replace table od_share (id int) engine=InnoDB");
-            var tran = cnn.BeginTransaction();
-            db.SetTransaction(Sharing.SetSharingObject(tran));
-            Db.Exec(db, "insert into od_share values (1)");
-            tran.Rollback();
-            db.SetTransaction(0);
-            db.GetSingleData("select count(*) from od_share", out object count);
-            Assert.Equal("0", count);
-            db.Disconnect();
-            Assert.Equal(System.Data.ConnectionState.Open, cnn.State);
-
-            using var cnn2 = new OleDbConnection(Db.OleDb());
-            cnn2.Open();
-            db = new DbRoutine();
-            Assert.Equal(DbReturn.Succeeded, db.GetConnect(Driver, Sharing.SetSharingObject(cnn2.BeginTransaction()), 30, out _));
-            Db.Exec(db, "insert into od_share values (2)");
-            Assert.Equal(DbReturn.Succeeded, db.DoTransaction(PbTrans.Commit));
-            db.GetSingleData("select count(*) from od_share", out count);
-            Assert.Equal("1", count);
-            db.Disconnect();
-        }
+        public void SharedConnectionAndTransaction() =>
+            Db.SharedConnectionThenTransaction(Driver, () => new OleDbConnection(Db.OleDb()), "od_share");
 
         [Fact]
         public void ErrorAndWarningMessages() => Db.ErrorThenWarning(Db.Open(Driver), "NativeError: 1146");
