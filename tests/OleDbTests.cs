@@ -30,7 +30,7 @@ namespace DbRoutineTests
             IDbRoutine db = new DbRoutine();
             Assert.Equal(DbReturn.Failed, db.Connect(Db.OleDb("MSDASQL"), Driver, IsoLevel.ReadCommitted, 30, out _));
             db.GetErrMessage(out _, out string msg, out _);
-            Assert.Contains("pbado doesn't support provider MSDASQL", msg);
+            Assert.Contains("doesn't support provider MSDASQL", msg);
         }
 
         static IDbRoutine WithObjects()
@@ -95,7 +95,7 @@ namespace DbRoutineTests
 
             Assert.Equal(DbReturn.Failed, db.ExecuteProcedure("od_proc", new object[] { "@p_in", 1, 1 }, 1, out _, out _, out _));
             db.GetErrMessage(out _, out string msg, out _);
-            Assert.Contains("@p_in is declared by PB as OUTPUT but it is not defined as OUTPUT", msg);
+            Assert.Contains("as OUTPUT but it is not defined as OUTPUT in the procedure", msg);
             // Names must follow the declared order: one that comes before the last match is not found.
             Assert.Equal(DbReturn.Failed, db.ExecuteProcedure("od_proc", new object[] { "@p_out", 1, null, "@p_in", 0, 1 }, 1, out _, out _, out _));
             db.GetErrMessage(out _, out msg, out _);

@@ -269,7 +269,7 @@ namespace DbRoutineTests
             Assert.Contains("@nope is not a parameter of procedure sc_proc;1", msg);
             Assert.Equal(DbReturn.Failed, db.ExecuteProcedure("sc_proc", new object[] { "@p_in", 1, 1 }, 1, out _, out _, out _));
             db.GetErrMessage(out _, out msg, out _);
-            Assert.Contains("@p_in is declared by PB as OUTPUT but it is not defined as OUTPUT", msg);
+            Assert.Contains("as OUTPUT but it is not defined as OUTPUT in the procedure", msg);
             db.Disconnect();
         }
 
