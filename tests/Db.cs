@@ -113,6 +113,21 @@ namespace DbRoutineTests
             db.GetErrMessage(out code, out _, out string warning);
             Assert.Equal(1365, code);
             Assert.Contains("Division by 0", warning);
+            // A statement with no warning of its own does not report the earlier one.
+            Assert.Equal(DbReturn.Succeeded, db.Execute("select 3", CmdType.NoQuery, 1, out _, out _));
+            Assert.Equal(DbReturn.Succeeded, db.GetSingleData("select 2", out _));
+            db.GetErrMessage(out _, out _, out warning);
+            Assert.True(string.IsNullOrEmpty(warning), warning);
+            // A query's warning arrives by the end of its rows, or at CloseReader.
+            Assert.Equal(DbReturn.Succeeded, db.Execute("select 5/0 as x, 7 as y", CmdType.Query, 1, out _, out _));
+            var types = new[] { (int)PBADOTYPE.INT, (int)PBADOTYPE.INT };
+            db.FetchResultSet(types, RstStatus.Keep, out object[] row);
+            Assert.Equal(new object[] { DBNull.Value, 7 }, row);
+            var rc = db.FetchResultSet(types, RstStatus.Keep, out row);
+            if (rc != DbReturn.Warning) rc = db.CloseReader();
+            Assert.Equal(DbReturn.Warning, rc);
+            db.GetErrMessage(out _, out _, out warning);
+            Assert.Contains("Division by 0", warning);
             db.Disconnect();
         }
     }

@@ -126,6 +126,7 @@ namespace DbRoutineTests
             }
             Assert.Equal("od_key", Row(DbSchema.Tables, 0, null, "dbo", "od_key", null)[2]);
             Assert.Equal((int)PBADOTYPE.NUMERIC, Row(DbSchema.Columns, 3, null, "dbo", "od_key", null)[11]);
+            Assert.Equal(System.DBNull.Value, Row(DbSchema.Columns, 2, null, "dbo", "od_key", null)[8]); // no default
             Assert.Equal("b", Row(DbSchema.PrimaryKeys, 1, null, "dbo", "od_key")[3]);
             // Indexes: non-unique flag at 3, position at 7, column at 8, A/D at 9, primary key at 10.
             Assert.Equal(new object[] { 0, 2, "b", "A", true }, Pick(Row(DbSchema.Indexes, 1, null, "dbo", null, null, "od_key"), 3, 7, 8, 9, 10));

@@ -301,6 +301,7 @@ namespace DbRoutineTests
             Assert.Equal(3, cols.Length);
             Assert.Equal(17, ((object[])cols[2]).Length);
             Assert.Equal("varchar", ((object[])cols[2])[5]);
+            Assert.Equal(System.DBNull.Value, ((object[])cols[2])[12]); // no default
             var keys = Rows(DbSchema.PrimaryKeys, null, "dbo", "sc_key");
             Assert.Equal("b", ((object[])keys[1])[3]);
             var indexes = Rows(DbSchema.Indexes, null, "dbo", null, null, "sc_key");

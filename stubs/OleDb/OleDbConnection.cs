@@ -85,16 +85,26 @@ namespace System.Data.OleDb
             }
         }
 
-        /// <summary>MariaDB's warnings for the last statement, raised as InfoMessage.</summary>
+        /// <summary>
+        /// MariaDB's warnings for the last statement, raised as InfoMessage. MariaDB keeps a list
+        /// until a later statement uses a table or warns itself, so a list that held anything is
+        /// emptied by a statement that names a table: the next one reports only its own.
+        /// </summary>
         internal void RaiseWarnings()
         {
-            if (InfoMessage == null) return;
             var errors = new List<OleDbError>();
+            bool any = false;
             using (var cmd = new MySqlCommand("SHOW WARNINGS", Inner))
             using (var rdr = cmd.ExecuteReader())
                 while (rdr.Read())
+                {
+                    any = true;
                     if (rdr.GetString(0) == "Warning") errors.Add(new OleDbError(rdr.GetString(2), rdr.GetInt32(1), "MariaDB", "01000"));
-            if (errors.Count > 0) InfoMessage(this, new OleDbInfoMessageEventArgs(new OleDbErrorCollection(errors)));
+                }
+            if (any)
+                using (var clear = new MySqlCommand("DO (SELECT 1 FROM information_schema.ENGINES LIMIT 0)", Inner))
+                    clear.ExecuteNonQuery();
+            if (errors.Count > 0) InfoMessage?.Invoke(this, new OleDbInfoMessageEventArgs(new OleDbErrorCollection(errors)));
         }
     }
 

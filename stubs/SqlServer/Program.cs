@@ -348,7 +348,7 @@ sealed class Session
         var m = FmtOnlyRx.Match(sql);
         if (m.Success) { schemaOnly = true; sql = m.Groups[1].Value; }
         bool ok = true;
-        long affected = -1;
+        long affected = -1, rows = -1;
         try
         {
             if (kind == CommandType.Text) sql = RewriteExec(sql);
@@ -359,9 +359,11 @@ sealed class Session
                 do
                 {
                     if (rdr.FieldCount == 0) continue;
+                    // A result set's DONE waits for the next one, so the last one's comes after the warnings.
+                    if (rows >= 0) w.Done(doneToken, (ushort)(TokenWriter.DoneMore | TokenWriter.DoneCount), 0xC1, rows);
                     var cols = rdr.GetColumnSchema().Select(c => (c.ColumnName, ColumnType(c))).ToList();
                     w.ColMetadata(cols);
-                    long rows = 0;
+                    rows = 0;
                     while (!schemaOnly && rdr.Read())
                     {
                         w.B(0xD1);
@@ -369,7 +371,6 @@ sealed class Session
                             w.Value(cols[i].Item2, rdr.IsDBNull(i) ? null : rdr.GetValue(i));
                         rows++;
                     }
-                    w.Done(doneToken, (ushort)(TokenWriter.DoneMore | TokenWriter.DoneCount), 0xC1, rows);
                 } while (rdr.NextResult());
                 affected = rdr.RecordsAffected;
             }
@@ -380,19 +381,29 @@ sealed class Session
             w.Message(true, (e as MySqlException)?.Number ?? 50000, 16, e.Message);
             ok = false;
         }
-        if (ok) Warnings(w);
+        Warnings(ok ? w : null);
+        if (rows >= 0) w.Done(doneToken, (ushort)(TokenWriter.DoneMore | TokenWriter.DoneCount), 0xC1, rows);
         ushort status = (ushort)(TokenWriter.DoneMore | (ok ? 0 : TokenWriter.DoneError) | (affected >= 0 ? TokenWriter.DoneCount : 0));
         w.Done(doneToken, status, 0xC3, Math.Max(affected, 0));
         return ok;
     }
 
-    /// <summary>MariaDB's warnings for the last statement, as INFO tokens.</summary>
+    /// <summary>
+    /// MariaDB's warnings for the last statement, as INFO tokens (none when w is null). MariaDB
+    /// keeps a list until a later statement uses a table or warns itself, so a list that held
+    /// anything is emptied by a statement that names a table: the next one reports only its own.
+    /// </summary>
     void Warnings(TokenWriter w)
     {
-        using var cmd = new MySqlCommand("SHOW WARNINGS", db);
-        using var rdr = cmd.ExecuteReader();
-        while (rdr.Read())
-            if (rdr.GetString(0) == "Warning") w.Message(false, rdr.GetInt32(1), 0, rdr.GetString(2));
+        bool any = false;
+        using (var cmd = new MySqlCommand("SHOW WARNINGS", db))
+        using (var rdr = cmd.ExecuteReader())
+            while (rdr.Read())
+            {
+                any = true;
+                if (w != null && rdr.GetString(0) == "Warning") w.Message(false, rdr.GetInt32(1), 0, rdr.GetString(2));
+            }
+        if (any) Run("DO (SELECT 1 FROM information_schema.ENGINES LIMIT 0)");
     }
 
     /// <summary>`exec[ute] NAME args` becomes `CALL NAME(args)`, the missing trailing arguments NULL.</summary>
