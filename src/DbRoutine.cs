@@ -75,6 +75,9 @@ namespace Sybase.PowerBuilder.Db
 				this.m_errMsg = ex.ToString();
 				this.m_return = DbReturn.Failed;
 			}
+			// A block whose connect failed is dropped, so that a retry connects.
+			if (this.m_return == DbReturn.Failed)
+				this.m_dbCmdBlk = null;
 			
 			return	this.m_return;
 		}//end Connect
@@ -114,6 +117,8 @@ namespace Sybase.PowerBuilder.Db
 				this.m_errMsg = ex.ToString();
 				this.m_return = DbReturn.Failed;
 			}
+			if (this.m_return == DbReturn.Failed)
+				this.m_dbCmdBlk = null;
 			
 			return	this.m_return;
 		}//endGetConnect
@@ -195,9 +200,8 @@ namespace Sybase.PowerBuilder.Db
 		{
 			try
 			{
-				// On success m_return is not refreshed, so the method returns whatever the
-				// previous call left in it.
 				this.m_dbCmdBlk.SetTransaction(tranId);
+				this.m_return = DbReturn.Succeeded;
 			}
 			catch(Exception ex)
 			{
@@ -217,9 +221,11 @@ namespace Sybase.PowerBuilder.Db
 			try
 			{
 				// Disconnects only the current block. If a cursor block is selected, the
-				// connection block is not the one disconnected.
+				// connection block is not the one disconnected. The block is then dropped, so
+				// that a later Connect connects again.
 				this.m_dbCmdBlk.Disconnect();
 				this.GetMessage();
+				this.m_dbCmdBlk = null;
 			}
 			catch(Exception ex)
 			{

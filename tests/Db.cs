@@ -81,7 +81,14 @@ namespace DbRoutineTests
             Assert.Equal(DbReturn.Succeeded, db.GetConnect(driver, Sharing.SetSharingObject(cnn), 30, out Dbms dbms));
             Assert.Equal(Dbms.MsSql, dbms);
             Exec(db, $"create or replace table {table} (id int) engine=InnoDB");
+            // ReadBlob while a reader is open takes a second connection with the shared one's login.
+            db.Execute($"select * from {table}", CmdType.Query, 1, out _, out _);
+            Assert.True(db.ReadBlob("select x'0102'", out object blob) == DbReturn.Succeeded, Error(db));
+            Assert.Equal(new byte[] { 1, 2 }, blob);
+            db.CloseReader();
             var tran = cnn.BeginTransaction();
+            // SetTransaction reports its own outcome, not an earlier call's failure.
+            db.Execute("select * from no_such_table", CmdType.NoQuery, 1, out _, out _);
             Assert.Equal(DbReturn.Succeeded, db.SetTransaction(Sharing.SetSharingObject(tran)));
             Exec(db, $"insert into {table} values (1)");
             tran.Rollback();

@@ -76,6 +76,9 @@ namespace DbRoutineTests
             Assert.True(rc == DbReturn.Succeeded, Db.Error(db));
             db.FetchResultSet(new[] { (int)PBADOTYPE.VARCHAR, (int)PBADOTYPE.DECIMAL }, RstStatus.Close, out object[] row);
             Assert.Equal(new object[] { "nine", "9.75" }, row);
+            db.ExecuteWithParms("select hex(?)", new object[] { (int)PBADOTYPE.VARBINARY, new byte[] { 1, 0, 255 } }, CmdType.Query, out _, out _);
+            db.FetchResultSet(new[] { (int)PBADOTYPE.VARCHAR }, RstStatus.Close, out row);
+            Assert.Equal(new object[] { "0100FF" }, row);
             db.Disconnect();
         }
 
@@ -127,7 +130,8 @@ namespace DbRoutineTests
             Assert.Equal("od_key", Row(DbSchema.Tables, 0, null, "dbo", "od_key", null)[2]);
             Assert.Equal((int)PBADOTYPE.NUMERIC, Row(DbSchema.Columns, 3, null, "dbo", "od_key", null)[11]);
             Assert.Equal(System.DBNull.Value, Row(DbSchema.Columns, 2, null, "dbo", "od_key", null)[8]); // no default
-            Assert.Equal("b", Row(DbSchema.PrimaryKeys, 1, null, "dbo", "od_key")[3]);
+            // Primary keys: column at 3, key sequence at 4, key name at 5.
+            Assert.Equal(new object[] { "b", 2, "PRIMARY" }, Row(DbSchema.PrimaryKeys, 1, null, "dbo", "od_key")[3..]);
             // Indexes: non-unique flag at 3, position at 7, column at 8, A/D at 9, primary key at 10.
             Assert.Equal(new object[] { 0, 2, "b", "A", true }, Pick(Row(DbSchema.Indexes, 1, null, "dbo", null, null, "od_key"), 3, 7, 8, 9, 10));
             Assert.Equal(new object[] { 1, 1, "x", "A", false }, Pick(Row(DbSchema.Indexes, 2, null, "dbo", null, null, "od_uniq"), 3, 7, 8, 9, 10));

@@ -21,6 +21,10 @@ namespace DbRoutineTests
             Assert.Equal(DbReturn.Succeeded, db.Connect(Db.SqlClient(), Driver, IsoLevel.ReadCommitted, 30, out Dbms dbms));
             Assert.Equal(Dbms.MsSql, dbms);
             Assert.Equal(DbReturn.Succeeded, db.Disconnect());
+            // Connect again on the same object opens a new connection.
+            Assert.Equal(DbReturn.Succeeded, db.Connect(Db.SqlClient(), Driver, IsoLevel.ReadCommitted, 30, out _));
+            Assert.Equal(DbReturn.Succeeded, db.GetDbUserName(out _));
+            db.Disconnect();
         }
 
         [Fact]
@@ -31,6 +35,10 @@ namespace DbRoutineTests
             db.GetErrMessage(out int code, out string msg, out _);
             Assert.Equal(1045, code);
             Assert.Contains("Access denied for user", msg);
+            // A retry with the right password connects.
+            Assert.Equal(DbReturn.Succeeded, db.Connect(Db.SqlClient(), Driver, IsoLevel.ReadCommitted, 30, out _));
+            Assert.Equal(DbReturn.Succeeded, db.GetDbUserName(out _));
+            db.Disconnect();
         }
 
         static IDbRoutine WithFetchTable()
@@ -224,18 +232,19 @@ namespace DbRoutineTests
         {
             var db = Db.Open(Driver);
             Db.Exec(db, "create or replace table sc_types (b bit, f double, r float, s smallint, t tinyint unsigned, g bigint, " +
-                "c char(3), l longtext, d datetime)");
+                "c char(3), l longtext, d datetime, v varbinary(10))");
             object[] parms =
             {
                 (int)PBADOTYPE.BOOL, 1, (int)PBADOTYPE.DOUBLE, 2.5, (int)PBADOTYPE.REAL, 1.25f, (int)PBADOTYPE.SMALLINT, -7,
                 (int)PBADOTYPE.UNSIGNEDTINYINT, 200, (int)PBADOTYPE.BIGINT, "9000000000", (int)PBADOTYPE.CHAR, "abc",
-                (int)PBADOTYPE.LONGVARCHAR, "long text", (int)PBADOTYPE.DBDATE, "2021-06-07"
+                (int)PBADOTYPE.LONGVARCHAR, "long text", (int)PBADOTYPE.DBDATE, "2021-06-07", (int)PBADOTYPE.VARBINARY, new byte[] { 1, 0, 255 }
             };
-            var rc = db.ExecuteWithParms("insert into sc_types values (@Parm1, @Parm2, @Parm3, @Parm4, @Parm5, @Parm6, @Parm7, @Parm8, @Parm9)",
+            var rc = db.ExecuteWithParms("insert into sc_types values (@Parm1, @Parm2, @Parm3, @Parm4, @Parm5, @Parm6, @Parm7, @Parm8, @Parm9, @Parm10)",
                 parms, CmdType.NoQuery, out int n, out _);
             Assert.True(rc == DbReturn.Succeeded, Db.Error(db));
             db.GetResultDatas("select * from sc_types", out object[] rows, out _);
-            Assert.Equal(new object[] { true, 2.5, 1.25f, (short)-7, (byte)200, 9000000000L, "abc", "long text", new System.DateTime(2021, 6, 7) },
+            Assert.Equal(new object[] { true, 2.5, 1.25f, (short)-7, (byte)200, 9000000000L, "abc", "long text", new System.DateTime(2021, 6, 7),
+                new byte[] { 1, 0, 255 } },
                 (object[])rows[0]);
             db.Disconnect();
         }

@@ -433,10 +433,10 @@ namespace Sybase.PowerBuilder.Db.Block {
                 else if (spParm.OleDbType == System.Data.OleDb.OleDbType.Binary ||
                     spParm.OleDbType == System.Data.OleDb.OleDbType.VarBinary ||
                     spParm.OleDbType == System.Data.OleDb.OleDbType.LongVarBinary) {
-                    // For binary types the incoming data is not used; the parameter is always set
-                    // to a single zero byte, with a large size when the parameter was built here.
-                    byte[] nullsString = { 0 };
-                    spParm.Value = nullsString;
+                    // Binary values are sent as given, with a large size when the parameter was
+                    // built here.
+                    byte[] bytesValue = (byte[])data;
+                    spParm.Value = bytesValue;
                     if (!flag) {
                         spParm.Size = 10240000;
                     }
@@ -609,8 +609,9 @@ namespace Sybase.PowerBuilder.Db.Block {
 			try {
 				// check current reader status
 				if (this.mb_iReader != null && !this.mb_iReader.IsClosed) {
-					// Using datareader and connections. Open new connection.
-					cnTemp = new System.Data.OleDb.OleDbConnection(mb_iCnn.ConnectionString);
+					// Using datareader and connections. Open new connection, a clone with the login
+					// (the connection string of an open connection lacks the password).
+					cnTemp = (System.Data.OleDb.OleDbConnection)((System.ICloneable)mb_iCnn).Clone();
 					cnTemp.Open();
 					cmdTemp = cmdTemp = new System.Data.OleDb.OleDbCommand(sCommand, cnTemp);
 				}
@@ -649,8 +650,9 @@ namespace Sybase.PowerBuilder.Db.Block {
 			try {
 				// check current reader status
 				if (this.mb_iReader != null && !this.mb_iReader.IsClosed) {
-					// Using datareader and connections. Open new connection.
-					cnTemp = new System.Data.OleDb.OleDbConnection(mb_iCnn.ConnectionString);
+					// Using datareader and connections. Open new connection, a clone with the login
+					// (the connection string of an open connection lacks the password).
+					cnTemp = (System.Data.OleDb.OleDbConnection)((System.ICloneable)mb_iCnn).Clone();
 					cnTemp.Open();
 					cmdTemp = cnTemp.CreateCommand();
 				}
@@ -1041,7 +1043,7 @@ namespace Sybase.PowerBuilder.Db.Block {
 			else if (this.mb_schema == DbSchema.PrimaryKeys) {
 				// PK_TABLE_NAME
 				dsaArray = new System.Collections.ArrayList(datas);
-				dsaArray.RemoveRange(5, 2);
+				dsaArray.RemoveRange(4, 2);
 				datas = dsaArray.ToArray();
 			}
 			else if (this.mb_schema == DbSchema.Indexes) {

@@ -66,7 +66,7 @@ namespace Sybase.PowerBuilder.Db.Block
 		{
 			if (args.Errors.Count == 0)
 			{
-				mb_warningMessage = args.Errors.ToString();
+				mb_warningMessage = args.Message;
 				mb_errCode = 1;
 			}
 			else
@@ -97,8 +97,8 @@ namespace Sybase.PowerBuilder.Db.Block
 				mb_iCnn = new SqlConnection();
 				m_InfoMessage = new SqlInfoMessageEventHandler(OnInfoMessage);
 				((SqlConnection)mb_iCnn).InfoMessage += m_InfoMessage;
-				// Kept so ReadBlob can open a second connection while a reader still holds this
-				// one.
+				// Kept with the block; ReadBlob opens a second connection, a clone of this one,
+				// only when it is set.
 				m_connStr = cnnStr;
 				mb_iCnn.ConnectionString = cnnStr;
 				mb_iCnn.Open();
@@ -571,7 +571,7 @@ namespace Sybase.PowerBuilder.Db.Block
 				case SqlDbType.Binary:
 				case SqlDbType.Image:
 				case SqlDbType.VarBinary:
-					byte[] bBinary = new byte[1];
+					byte[] bBinary = (byte[])data;
 					spParm.Value = bBinary;
 					if (flag == false)
 						spParm.Size = 10240000;
@@ -617,11 +617,12 @@ namespace Sybase.PowerBuilder.Db.Block
 			try
 			{
 				// A SqlConnection cannot run a second command while a reader is open on it, so a
-				// separate connection is opened. That connection is outside any current
-				// transaction.
+				// separate connection is opened, a clone of this one with its login (the connection
+				// string of an open connection lacks the password). That connection is outside any
+				// current transaction.
 				if (mb_iReader != null && mb_iReader.IsClosed == false && m_connStr != null)
 				{
-					iCnn = new SqlConnection(m_connStr);
+					iCnn = (SqlConnection)((ICloneable)mb_iCnn).Clone();
 					iCnn.Open();
 					iCmd = new SqlCommand(sCommand,iCnn);
 				}
@@ -670,7 +671,7 @@ namespace Sybase.PowerBuilder.Db.Block
 				// not part of mb_iTrans.
 				if (mb_iReader != null && mb_iReader.IsClosed == false)
 				{	// Using new connection if there is another command is using same connection.
-					iCnn = new SqlConnection(m_connStr);
+					iCnn = (SqlConnection)((ICloneable)mb_iCnn).Clone();
 					iCnn.Open();
 					iCmd = iCnn.CreateCommand();
 				}
@@ -1083,7 +1084,7 @@ namespace Sybase.PowerBuilder.Db.Block
 		private SqlDbType TypeNameToSqlType(string name)
 		{
 			// Maybe could not be null.
-			name.ToLower();
+			name = name.ToLower();
 
 			SqlDbType result;
 			int pos = Array.IndexOf(m_typeName, name);

@@ -376,14 +376,14 @@ namespace Sybase.PowerBuilder.Db.Data
 				iCount = record.FieldCount;
 				while (reader.Read()) 
 				{
-					// Every string value is trimmed, so trailing padding from fixed-length columns
-					// is removed.
+					// Every string value is trimmed at the end, so trailing padding from
+					// fixed-length columns is removed.
 					for (int i=0; i<iCount; i++) 
 					{
 						if (record.IsDBNull(i))
 							listR.Add(System.DBNull.Value);
 						else if (record[i] is string) 
-							listR.Add(((string)record[i]).Trim());
+							listR.Add(((string)record[i]).TrimEnd());
 						else
 							listR.Add(record[i]);
                     }
@@ -852,13 +852,13 @@ namespace Sybase.PowerBuilder.Db.Data
 					if (reader != null && reader.Read()) 
 					{
 						data = reader.GetValue(0);
-						// String, decimal and long values are returned as trimmed text; decimal
-						// uses the current culture here.
+						// String, decimal and long values are returned as text trimmed at the end;
+						// decimal uses the current culture here.
 						if (data is string || data is decimal || data is long) 
 						{
 							string s = System.Convert.ToString(data);
 							if (s != null)
-								data = s.Trim();
+								data = s.TrimEnd();
 						}
 					}
 				}

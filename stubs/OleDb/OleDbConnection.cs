@@ -10,7 +10,7 @@ namespace System.Data.OleDb
 {
     public delegate void OleDbInfoMessageEventHandler(object sender, OleDbInfoMessageEventArgs e);
 
-    public sealed class OleDbConnection : DbConnection
+    public sealed class OleDbConnection : DbConnection, ICloneable
     {
         string connectionString = "";
         internal MySqlConnection Inner;
@@ -21,12 +21,24 @@ namespace System.Data.OleDb
         public OleDbConnection() { }
         public OleDbConnection(string connectionString) { ConnectionString = connectionString; }
 
-        /// <summary>The string as given: a second connection can be opened from it.</summary>
+        /// <summary>
+        /// The string as given; once the connection has been opened, without the password unless
+        /// Persist Security Info is true, as OLE DB's own. Clone keeps the whole login.
+        /// </summary>
         public override string ConnectionString
         {
-            get => connectionString;
+            get
+            {
+                if (Inner == null || string.Equals(Keyword("Persist Security Info"), "true", StringComparison.OrdinalIgnoreCase))
+                    return connectionString;
+                var b = new DbConnectionStringBuilder { ConnectionString = connectionString };
+                b.Remove("Password");
+                return b.ConnectionString;
+            }
             set => connectionString = value ?? "";
         }
+
+        object ICloneable.Clone() => new OleDbConnection(connectionString);
 
         string Keyword(string name)
         {
