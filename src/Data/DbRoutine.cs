@@ -53,6 +53,9 @@ namespace Sybase.PowerBuilder.Db.Data
                 m_errMsg = e.ToString(); 
                 m_return = DbReturn.Failed;
             }
+            // A block whose connect failed is dropped, so that a retry connects.
+            if( m_return == DbReturn.Failed )
+                m_dbCmdBlk = null;
 
             return m_return;
         }
@@ -87,6 +90,8 @@ namespace Sybase.PowerBuilder.Db.Data
                 m_errMsg = e.ToString(); 
                 m_return = DbReturn.Failed;
             }
+            if( m_return == DbReturn.Failed )
+                m_dbCmdBlk = null;
 
             return m_return;
         }
@@ -96,6 +101,7 @@ namespace Sybase.PowerBuilder.Db.Data
             try
             {
                 m_dbCmdBlk.SetTransaction(tranId);     
+                m_return = DbReturn.Succeeded;
             }
             catch(Exception e)
             {
@@ -111,6 +117,8 @@ namespace Sybase.PowerBuilder.Db.Data
             {
                 m_dbCmdBlk.Disconnect();
                 GetMessage();
+                // The block is dropped, so that a later Connect connects again.
+                m_dbCmdBlk = null;
             }
             catch( Exception  e )
             {
@@ -246,6 +254,7 @@ namespace Sybase.PowerBuilder.Db.Data
             try
             {
                 m_dbCmdBlk.FetchSchemaResultSet(out datas);
+                GetMessage();
             }
             catch( Exception  e ) 
             {   

@@ -52,7 +52,7 @@ namespace Sybase.PowerBuilder.Db.OleDb {
 
 			//it will not report DB Error, but commond execution warning
 			if (args.Errors.Count == 0) {
-				mb_errMessage =  args.Errors.ToString();
+				mb_warningMessage =  args.Message;
 				mb_errCode = 1;
 			} else {
 				for (int i=0; i<args.Errors.Count; i++) {
@@ -300,9 +300,9 @@ namespace Sybase.PowerBuilder.Db.OleDb {
 						if (m_reader.IsDBNull(i)) {
 							m_dataList.Add(System.DBNull.Value);
 						} else if (m_reader[i] is string) {
-							// String values are trimmed so that padding in fixed-width fields is
-							// not returned.
-							m_dataList.Add(((string) m_reader[i]).Trim());
+							// String values are trimmed at the end so that padding in fixed-width
+							// fields is not returned.
+							m_dataList.Add(((string) m_reader[i]).TrimEnd());
 						} else {
 							m_dataList.Add(m_reader[i]);
 						}
@@ -655,10 +655,9 @@ namespace Sybase.PowerBuilder.Db.OleDb {
 			case OleDbType.Binary:
 			case OleDbType.LongVarBinary:
 			case OleDbType.VarBinary:
-				// Binary parameters are sent a one-byte placeholder rather than the caller's
-				// value. When flag is false, the size is widened to m_iMaxLength so an output
-				// value can come back at full length.
-				byte[]	bytesValue = new byte[1];
+				// Binary parameters are sent the caller's value. When flag is false, the size is
+				// widened to m_iMaxLength so an output value can come back at full length.
+				byte[]	bytesValue = (byte[]) data;
 				spParm.Value = bytesValue;
 				
 				if (!flag) {
@@ -1093,13 +1092,12 @@ namespace Sybase.PowerBuilder.Db.OleDb {
 								
 							default:
 								// Long text is treated the same way: at most m_iMaxLength
-								// characters are read into a buffer of fixed size. A shorter value
-								// leaves trailing '\0' characters in that buffer.
+								// characters are read, and only the characters read are kept.
 								int strLen = Convert.ToInt32(m_colLenArray[i]);
 								if (strLen > m_iMaxLength) {
 									char[] cs = new char[m_iMaxLength];
-									m_reader.GetChars(i, 0, cs, 0, m_iMaxLength);
-									m_dataList.Add(new String(cs));
+									long charCount = m_reader.GetChars(i, 0, cs, 0, m_iMaxLength);
+									m_dataList.Add(new String(cs, 0, (int) charCount));
 								} else {
 									m_dataList.Add(Convert.ToString( m_reader[i] ));
 								}
