@@ -265,10 +265,10 @@ namespace Sybase.PowerBuilder.Db.Block {
 							dbParam = (System.Data.OleDb.OleDbParameter)mb_iCommand.Parameters[i];
 							dbParamType = dbParam.OleDbType;
 
-							// Direction 2 asks for the return value and matches on direction only,
-							// ignoring the supplied name; directions 0 and 1 match on the
+							// A RETURN direction asks for the return value and matches on direction
+							// only, ignoring the supplied name; INPUT and OUTPUT match on the
 							// lower-cased parameter name.
-							if (parmDir == 2) {
+							if (parmDir == (int)PBVALUE.RETURN) {
 								notfound = 2;
 								if (dbParam.Direction != System.Data.ParameterDirection.ReturnValue) {
 									continue;
@@ -292,7 +292,7 @@ namespace Sybase.PowerBuilder.Db.Block {
 								if (dbParamName == parmName) {
 									// found the parameter
 									SetParmValue(dbParam, dbValue, true);
-									if (parmDir == 0) {
+									if (parmDir == (int)PBVALUE.INPUT) {
 										dbParam.Direction = System.Data.ParameterDirection.Input;
 									}
 									else {
@@ -505,7 +505,7 @@ namespace Sybase.PowerBuilder.Db.Block {
 						data = paramsInfo[iNext];
 						iNext++;
 
-						if (parmDir == 2) {
+						if (parmDir == (int)PBVALUE.RETURN) {
 							// RETURN_VALUE
 							parmName = "RETURN_VALUE";
 						}
@@ -536,11 +536,11 @@ namespace Sybase.PowerBuilder.Db.Block {
 						// already taken care ouput paarameter. For ASA driver, there are no return value.
 						// NOTE. So far, we are fully relying on PB datatypes myself.
 						//
-						if (parmDir == 2) {
+						if (parmDir == (int)PBVALUE.RETURN) {
 							// use user's preference 
 							parm.Direction = System.Data.ParameterDirection.ReturnValue;
 						}
-						else if (parmDir == 1) {
+						else if (parmDir == (int)PBVALUE.OUTPUT) {
 							parm.Direction = System.Data.ParameterDirection.InputOutput;
 						}
 						else {
@@ -559,7 +559,7 @@ namespace Sybase.PowerBuilder.Db.Block {
 							// Each parameter occupies three slots (direction, type, value) in
 							// paramsInfo and parameters were added one per triple, so parameter
 							// i's type sits at i*3+1; for i = 2 that is slot 7.
-							iNext = i * 3 + 1;
+							iNext = i * (int)DbVal.TOTAL + 1;
 							pbType = (PBADOTYPE)System.Convert.ToInt32(paramsInfo[iNext]);
 							this.GetSPOutParmValue(pbType, parm.Value, outValues);
 						}
