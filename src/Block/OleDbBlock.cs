@@ -399,8 +399,7 @@ namespace Sybase.PowerBuilder.Db.Block {
 						spParm.OleDbType == System.Data.OleDb.OleDbType.Decimal ||
 						spParm.OleDbType == System.Data.OleDb.OleDbType.VarNumeric) {
 					string strValue = (System.String)data;
-					decimal decimalValue = decimal.Parse(strValue, System.Globalization.CultureInfo.InvariantCulture);
-					spParm.Value = decimalValue;
+					spParm.Value = decimal.Parse(strValue, System.Globalization.CultureInfo.InvariantCulture);
 					if (!flag) {
 						// Scale is the count of characters after the first '.', for example
 						// "123.450" gives scale 3; a value with no '.' leaves Scale unchanged.
@@ -412,8 +411,7 @@ namespace Sybase.PowerBuilder.Db.Block {
 				}
 				else if (spParm.OleDbType == System.Data.OleDb.OleDbType.BigInt ||
 					spParm.OleDbType == System.Data.OleDb.OleDbType.UnsignedBigInt) {
-					System.Int64 int64Value = System.Int64.Parse((System.String)data);
-					spParm.Value = int64Value;
+					spParm.Value = System.Int64.Parse((System.String)data);
 				}
 				else if (spParm.OleDbType == System.Data.OleDb.OleDbType.Boolean) {
 					int intData = System.Convert.ToInt16(data);
@@ -435,8 +433,7 @@ namespace Sybase.PowerBuilder.Db.Block {
                     spParm.OleDbType == System.Data.OleDb.OleDbType.LongVarBinary) {
                     // Binary values are sent as given, with a large size when the parameter was
                     // built here.
-                    byte[] bytesValue = (byte[])data;
-                    spParm.Value = bytesValue;
+                    spParm.Value = (byte[])data;
                     if (!flag) {
                         spParm.Size = 10240000;
                     }
@@ -613,7 +610,7 @@ namespace Sybase.PowerBuilder.Db.Block {
 					// (the connection string of an open connection lacks the password).
 					cnTemp = (System.Data.OleDb.OleDbConnection)((System.ICloneable)mb_iCnn).Clone();
 					cnTemp.Open();
-					cmdTemp = cmdTemp = new System.Data.OleDb.OleDbCommand(sCommand, cnTemp);
+					cmdTemp = new System.Data.OleDb.OleDbCommand(sCommand, cnTemp);
 				}
 				else {
 					cmdTemp = new System.Data.OleDb.OleDbCommand(sCommand, (System.Data.OleDb.OleDbConnection)mb_iCnn, (System.Data.OleDb.OleDbTransaction)this.mb_iTrans.transaction);

@@ -128,7 +128,7 @@ namespace Sybase.PowerBuilder.Db.Block
 			{
 				mb_iTrans.transaction = iObj as IDbTransaction;
 				if (mb_iTrans.transaction != null)
-					mb_iCnn = ((IDbTransaction)mb_iTrans.transaction).Connection;
+					mb_iCnn = mb_iTrans.transaction.Connection;
 				else
 				{
 					mb_iCnn = null;
@@ -195,7 +195,7 @@ namespace Sybase.PowerBuilder.Db.Block
 					// wider than iNum.
 					dataArray[4] = (string)dataArray[1];
 					if((mb_strPKey != null)&&
-						objPkey != null && objPkey != (object)DBNull.Value && 
+						objPkey != null && objPkey != DBNull.Value && 
 						mb_strPKey.Equals((string)objPkey))
 					{
 						bPkey = true;
@@ -209,10 +209,10 @@ namespace Sybase.PowerBuilder.Db.Block
 					// With no code, "varchar" is used.
 					if( Array.IndexOf(m_typeName,(string)dataArray[5])  == -1)
 					{
-						if (dataArray[4] != null && dataArray[4] != (object)DBNull.Value )
+						if (dataArray[4] != null && dataArray[4] != DBNull.Value )
 						{
 							uint precision = 0;
-							if (dataArray[6] != null && dataArray[6] != (object)DBNull.Value )
+							if (dataArray[6] != null && dataArray[6] != DBNull.Value )
 								precision = Convert.ToUInt32(dataArray[6]);
 
 							dataArray[5] = GetTypeNameFromODBCType( Convert.ToInt16(dataArray[4]), precision);
@@ -547,8 +547,7 @@ namespace Sybase.PowerBuilder.Db.Block
 				case SqlDbType.Money:
 				case SqlDbType.SmallMoney:
 					string itemValue = Convert.ToString(data);
-					decimal dData = Decimal.Parse(itemValue,System.Globalization.CultureInfo.InvariantCulture);
-					spParm.Value = dData;
+					spParm.Value = Decimal.Parse(itemValue,System.Globalization.CultureInfo.InvariantCulture);
 
 					if (flag == false)
 					{
@@ -560,10 +559,9 @@ namespace Sybase.PowerBuilder.Db.Block
 					}
 					break;
 				case SqlDbType.Bit:
-					Int16 iBit = (Int16)Convert.ToInt16(data);
+					Int16 iBit = Convert.ToInt16(data);
 					// Any non-zero value maps to true.
-					bool bBit = iBit == 0 ? false : true;
-					spParm.Value = bBit;
+					spParm.Value = iBit != 0;
 					break;
 				case SqlDbType.TinyInt:
 					spParm.Value = Convert.ToByte(data);
@@ -571,8 +569,7 @@ namespace Sybase.PowerBuilder.Db.Block
 				case SqlDbType.Binary:
 				case SqlDbType.Image:
 				case SqlDbType.VarBinary:
-					byte[] bBinary = (byte[])data;
-					spParm.Value = bBinary;
+					spParm.Value = (byte[])data;
 					if (flag == false)
 						spParm.Size = 10240000;
 					break;
@@ -709,8 +706,7 @@ namespace Sybase.PowerBuilder.Db.Block
 						default:
 							// For text columns the bytes are decoded as UTF-16, so the caller must
 							// send Unicode bytes; an odd byte count loses the last byte.
-							string tmp1 = System.Text.Encoding.Unicode.GetString((byte[])blob);
-							iCmd.Parameters[0].Value = tmp1;
+							iCmd.Parameters[0].Value = System.Text.Encoding.Unicode.GetString((byte[])blob);
 							break;
 					}
 				}

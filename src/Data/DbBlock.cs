@@ -834,7 +834,7 @@ namespace Sybase.PowerBuilder.Db.Data
 			try {
 				// Only statements starting with "select" are read; anything else is run as a
 				// non-query and returns null.
-				string tmp = string.Copy(cmd).Trim().ToLower();
+				string tmp = cmd.Trim().ToLower();
 				if (tmp.IndexOf("select") == 0) 
 				{
 					bSelect = true;
@@ -1202,8 +1202,7 @@ namespace Sybase.PowerBuilder.Db.Data
 		/// <returns>The specified command interface.</returns>
 		protected IDbCommand GetCommand(string cmdText)
 		{
-			IDbCommand command = null;
-			command = mb_iCnn.CreateCommand();
+			IDbCommand command = mb_iCnn.CreateCommand();
 			if (cmdText != null)
 				command.CommandText = cmdText;
 
